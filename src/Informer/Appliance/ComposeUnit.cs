@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+using System.Net;
 using System.Net.NetworkInformation;
 using System.Text.Json.Nodes;
 
@@ -217,7 +219,7 @@ public sealed class ComposeUnit : IManagedUnit
 	{
 		// Only the first adapter address equal to the gateway counts; an unparsable gateway or an
 		// IPv6 prefix outside 1 to 32 gives null.
-		if (!System.Net.IPAddress.TryParse(gateway, out var gatewayIp) ||
+		if (!IPAddress.TryParse(gateway, out var gatewayIp) ||
 			NetworkInterface.GetAllNetworkInterfaces()
 				.SelectMany(nic => nic.GetIPProperties().UnicastAddresses)
 				.FirstOrDefault(address => address.Address.Equals(gatewayIp)) is not { } unicast ||
@@ -227,10 +229,10 @@ public sealed class ComposeUnit : IManagedUnit
 		}
 
 		var mask = uint.MaxValue << 32 - unicast.PrefixLength;
-		var network = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(gatewayIp.GetAddressBytes()) & mask;
+		var network = BinaryPrimitives.ReadUInt32BigEndian(gatewayIp.GetAddressBytes()) & mask;
 		var networkBytes = new byte[4];
-		System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(networkBytes, network);
-		return $"{new System.Net.IPAddress(networkBytes)}/{unicast.PrefixLength}";
+		BinaryPrimitives.WriteUInt32BigEndian(networkBytes, network);
+		return $"{new IPAddress(networkBytes)}/{unicast.PrefixLength}";
 	}
 
 	/// <summary>

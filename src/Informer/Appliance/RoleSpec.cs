@@ -1,6 +1,3 @@
-using System.Buffers.Binary;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using CliWrap;
 using CliWrap.Buffered;
 
